@@ -48,7 +48,7 @@ public class WindowHostTests {
         var otherSeen = Serve(out int other, 200);
         var seen = Serve(out int port, 200, $"<a href='https://example.com/x'>x</a> <a href='http://127.0.0.1:{other}/'>y</a> <a target=_blank href='mailto:a@example.com'>z</a> <a href='/next'>n</a>");
         using var engine = Process.Start("sleep", "600");
-        var window = Task.Run(() => Run("strace", "-f", "-e", "faccessat", "-o", root + "/trace", "mono", root + "/app/WindowHost.exe", $"http://127.0.0.1:{port}{Open}", "/tmp", engine.Id.ToString()));
+        var window = Task.Run(() => Run("strace", "-f", "-e", "trace=%file", "-o", root + "/trace", "mono", root + "/app/WindowHost.exe", $"http://127.0.0.1:{port}{Open}", "/tmp", engine.Id.ToString()));
         string Link(string name) { for (int i = 0; i < 100; i++, Thread.Sleep(200)) { var w = Run("xdotool", "search", "--name", name).Out.Trim(); if (w != "") return w; } return ""; }
         foreach (var link in new[] { "^https:", $":{other}/", "^mailto:", "/next$" }) Run("xdotool", "mousemove", "--window", Link(link), "5", "5", "click", "1");
         for (int i = 0; i < 100 && !seen.Contains("/next"); i++) Thread.Sleep(200);
